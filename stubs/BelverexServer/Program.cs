@@ -106,31 +106,37 @@ app.MapPost("/auth/pair", (Dictionary<string, string?> b) =>
             ? SessionFor(p.Account, b) : Error("That pairing code is wrong or has expired");
 });
 
+// The caller is looked up once here and handed to the handlers.
 var v1 = app.MapGroup("/v1").AddEndpointFilter(async (ctx, next) =>
-    Caller(ctx.HttpContext) is null ? Error("unauthorized", 401) : await next(ctx));
+{
+    if (Caller(ctx.HttpContext) is not { } caller) return Error("unauthorized", 401);
+    ctx.HttpContext.Items["caller"] = caller;
+    return await next(ctx);
+});
+(Account Account, Device Device) CallerOf(HttpContext http) => ((Account, Device))http.Items["caller"]!;
 
 v1.MapGet("/me", (HttpContext http) =>
 {
-    lock (gate) return Results.Json(new { user = UserOf(Caller(http)!.Value.Account) });
+    lock (gate) return Results.Json(new { user = UserOf(CallerOf(http).Account) });
 });
 
 v1.MapPost("/pairing", (HttpContext http) =>
 {
     var code = RandomNumberGenerator.GetString("ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789", 8);
-    lock (gate) pairings[code] = (Caller(http)!.Value.Account, DateTime.UtcNow.AddSeconds(600));
+    lock (gate) pairings[code] = (CallerOf(http).Account, DateTime.UtcNow.AddSeconds(600));
     var deep_link = $"{http.Request.Scheme}://{http.Request.Host}/pair?code={code}";
     return Results.Json(new { code, deep_link, expires_in = 600 });
 });
 
 v1.MapGet("/devices", (HttpContext http) =>
 {
-    var (a, d) = Caller(http)!.Value;
+    var (a, d) = CallerOf(http);
     lock (gate) return Results.Json(new { devices = a.Devices.ToList(), current = d.Id });
 });
 
 v1.MapDelete("/devices/{id:int}", (HttpContext http, int id) =>
 {
-    var a = Caller(http)!.Value.Account;
+    var a = CallerOf(http).Account;
     lock (gate)
     {
         a.Devices.RemoveAll(d => d.Id == id);
@@ -143,7 +149,7 @@ v1.MapDelete("/devices/{id:int}", (HttpContext http, int id) =>
 v1.MapPost("/ask", async (HttpContext http, Ask ask) =>
 {
     var clock = Stopwatch.StartNew();
-    var a = Caller(http)!.Value.Account;
+    var a = CallerOf(http).Account;
     async Task Send(string name, object data)
     {
         await http.Response.WriteAsync($"event: {name}\ndata: {JsonSerializer.Serialize(data)}\n\n");

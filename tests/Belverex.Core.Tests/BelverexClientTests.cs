@@ -140,8 +140,7 @@ public class BelverexClientTests
             data: {"message":"Too long"}
 
             """));
-        var events = new List<AskEvent>();
-        await foreach (var ev in client.AskAsync(Cfg, new AskRequest("Hi?"))) events.Add(ev);
+        var events = await client.AskAsync(Cfg, new AskRequest("Hi?")).ToListAsync();
         Assert.Equal<AskEvent>([new AskEvent.Route("echo", "stand-in"), new AskEvent.Delta("Hello "), new AskEvent.Delta("there"),
             new AskEvent.Reset(), new AskEvent.Link("http://server.test/x"), new AskEvent.Done(42, "echo"),
             new AskEvent.Failure("Too long")], events);
@@ -162,15 +161,12 @@ public class BelverexClientTests
             data: {"t":"kept"}
 
             """));
-        var events = new List<AskEvent>();
-        await foreach (var ev in client.AskAsync(Cfg, new AskRequest("Hi?"))) events.Add(ev);
+        var events = await client.AskAsync(Cfg, new AskRequest("Hi?")).ToListAsync();
         Assert.Equal<AskEvent>([new AskEvent.Delta("kept")], events);
 
         (client, _) = Connect(("POST /v1/ask", 402, """{"error":"limit","state":"active"}"""));
-        var ex = await Assert.ThrowsAsync<BelverexException>(async () =>
-        {
-            await foreach (var _ in client.AskAsync(Cfg, new AskRequest("Hi?"))) { }
-        });
+        var ex = await Assert.ThrowsAsync<BelverexException>(() =>
+            client.AskAsync(Cfg, new AskRequest("Hi?")).ToListAsync().AsTask());
         Assert.Equal(402, ex.Status);
     }
 
