@@ -123,9 +123,10 @@ v1.MapGet("/me", (HttpContext http) =>
 v1.MapPost("/pairing", (HttpContext http) =>
 {
     var code = RandomNumberGenerator.GetString("ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789", 8);
-    lock (gate) pairings[code] = (CallerOf(http).Account, DateTime.UtcNow.AddSeconds(600));
+    var expires_in = 600;
+    lock (gate) pairings[code] = (CallerOf(http).Account, DateTime.UtcNow.AddSeconds(expires_in));
     var deep_link = $"{http.Request.Scheme}://{http.Request.Host}/pair?code={code}";
-    return Results.Json(new { code, deep_link, expires_in = 600 });
+    return Results.Json(new { code, deep_link, expires_in });
 });
 
 v1.MapGet("/devices", (HttpContext http) =>
